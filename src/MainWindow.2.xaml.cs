@@ -26,11 +26,11 @@ namespace LandeRia
 {
     public partial class MainWindow : Window
     {
-        public void ShowHintBubble(string text, bool error = false, bool blue = false, bool green = false, bool violet = false, bool yellow = false, bool darkGreen = false, double? targetX = null, double? targetY = null, bool warnStripe = false, bool blackText = false)
+        public void ShowHintBubble(string text, bool error = false, bool blue = false, bool green = false, bool violet = false, bool yellow = false, bool darkGreen = false, double? targetX = null, double? targetY = null, bool warnStripe = false, bool blackText = false, bool centerBox = false, double boxWidth = 0, double boxHeight = 0)
         {
             // Re-runs the whole call on the UI thread with the same arguments, because the
             // bubble's elements may only be touched there.
-            if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => ShowHintBubble(text, error, blue, green, violet, yellow, darkGreen, targetX, targetY, warnStripe, blackText)); return; }
+            if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => ShowHintBubble(text, error, blue, green, violet, yellow, darkGreen, targetX, targetY, warnStripe, blackText, centerBox, boxWidth, boxHeight)); return; }
             // The first true flag picks the colour, in the order error, blue, green, violet,
             // yellow, darkGreen, with a fallback when none is set. For example, error: true with
             // blue: true uses the error colours. The same order holds for d and borderCol below,
@@ -60,6 +60,14 @@ namespace LandeRia
                 // with targetY would otherwise leave the arrow upside down.
                 HintBubbleArrow.ClearValue(RenderTransformProperty);
             }
+            // centerBox centres the bubble in a boxWidth × boxHeight box at the game menu's place
+            // (190, 42) and hides the arrow, since it points at nothing there.
+            if (centerBox)
+            {
+                Canvas.SetLeft(HintBubble, 190 + (boxWidth - HintBubble.Width) / 2);
+                Canvas.SetTop(HintBubble, 42 + (boxHeight - HintBubble.Height) / 2);
+            }
+            HintBubbleArrow.Visibility = centerBox ? Visibility.Collapsed : Visibility.Visible;
             if (warnStripe)
             {
                 // Schraffurmuster (rot/gelb) als Kartenhintergrund
@@ -241,17 +249,18 @@ namespace LandeRia
         {
             // The button is hidden first, so it cannot be pressed again while the retry runs.
             RetryUpdateButton.Visibility = Visibility.Collapsed;
+            HideUpdateStatus();
             var st = UpdateManager.LoadDlState();
             // A saved state for another game (compared case-insensitively) switches the selection
             // back to that game instead of checking the current one. persist: false leaves the
             // saved game choice unchanged.
             if (st != null && !string.Equals(st.Game, currentGameName, StringComparison.OrdinalIgnoreCase))
             {
-                // The catalogue lookup compares codes exactly, so it can fail where the
-                // case-insensitive check above succeeded. A miss gives a Code of null and falls
+                // The catalogue lookup compares client names exactly, so it can fail where the
+                // case-insensitive check above succeeded. A miss gives an EnFolder of null and falls
                 // through to the update check.
-                var cat = GameCatalog.FirstOrDefault(g => g.Code == st.Game);
-                if (cat.Code != null) { SetSelectedGame(cat.Code, cat.Dir, cat.Custom, persist: false); return; }
+                var cat = GameCatalog.FirstOrDefault(g => g.EnFolder == st.Game);
+                if (cat.EnFolder != null) { SetSelectedGame(cat.EnFolder, cat.FileCheckVersion, cat.SmallBgFile, persist: false); return; }
             }
             // With no saved state, this becomes a normal check (false). Otherwise the state's
             // FullClient flag decides the kind of check.

@@ -16,6 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using LandeRia.Web;
 
@@ -309,4 +310,121 @@ public partial class MainWindow
         Log($"Reset: ALLE Spiele ({gameNames.Count}) - Pfade + Install-Marker gelöscht");
         ShowHintBubble("Alle Spiele zurückgesetzt.", false, false, false, true);
     }
+    private void BtnGames_Click(object sender, RoutedEventArgs e)
+    {
+        OptionsMenuPanel.Visibility = Visibility.Collapsed;
+        FullDlPanel.Visibility = Visibility.Collapsed;
+        // Ohne Modus listet das Spielmenü die bereits eingerichteten Spiele zur Auswahl.
+        pathChangeMode = false; fullClientMode = false; resetMode = false;
+        ShowGameMenuBesideOptions();
+    }
+
+    private void BtnFullDlPanel_Click(object sender, RoutedEventArgs e)
+    {
+        GameMenuPanel.Visibility = Visibility.Collapsed;
+        FullDlPanel.Visibility = FullDlPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    private void CancelUpdate_Click(object sender, RoutedEventArgs e) => updateManager?.CancelAll();
+
+    // Chat-Leiste: öffnet das Chatfenster (nur eines zugleich).
+    private void ChatBorder_Click(object sender, MouseButtonEventArgs e)
+    {
+        if (chatWindow != null) { chatWindow.Activate(); return; }
+        chatWindow = new ChatWindow { Owner = this, ChatUrl = ChatWindowUrl };
+        chatWindow.Closed += (s, a) => chatWindow = null;
+        chatWindow.Show();
+    }
+
+    public bool HasGamePath(string gameName) => gamePaths.TryGetValue(gameName, out var p) && !string.IsNullOrEmpty(p);
+
+    private static string PickStarterFile(string folder, string gameName)
+        => UpdateManager.FindStarter(folder, gameName.StartsWith("WoW", StringComparison.OrdinalIgnoreCase));
+
+    private void SetBackground(string file)
+    {
+        // Ein fehlendes Bild lässt den bisherigen Hintergrund stehen.
+        try { Background = new ImageBrush(new BitmapImage(new Uri("pack://application:,,,/" + file))) { Stretch = Stretch.UniformToFill }; }
+        catch { }
+    }
+
+    /// <summary>
+    /// Wählt ein Spiel aus: Hintergrund, Spiel-Button und News folgen ihm; persist: false lässt
+    /// die gespeicherte Auswahl unverändert. Ein Spiel mit Pfad wird gleich auf Updates geprüft.
+    /// </summary>
+    public void SetSelectedGame(string name, string version, string bgFile, bool persist = true)
+    {
+        currentGameName = name;
+        Log($"Spiel gewählt: {name} {version}");
+        SetBackground(bgFile);
+        if (persist) SaveSettings();
+        UpdatePlayBubble();
+        LoadNewsForGame(name);
+        if (HasGamePath(name)) TriggerUpdateCheck();
+    }
+
+    /// <summary>
+    /// Fragt den Spielordner und speichert dessen Starter. folderOnly (Vollclient): der noch leere
+    /// Zielordner genügt; TriggerUpdateCheck übernimmt den Starter nach der Installation.
+    /// </summary>
+    private bool AskGamePath(string game, bool folderOnly)
+    {
+        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = game + " - Spielordner wählen", Multiselect = false };
+        if (dlg.ShowDialog() != true || string.IsNullOrEmpty(dlg.FolderName)) return false;
+        string path = PickStarterFile(dlg.FolderName, game) ?? (folderOnly ? dlg.FolderName + System.IO.Path.DirectorySeparatorChar : null);
+        if (path == null)
+        {
+            MessageBox.Show("Keine .bat/.exe im Ordner gefunden:\n" + dlg.FolderName, "Kein Starter", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+        gamePaths[game] = path;
+        SaveSettings();
+        return true;
+    }
+
+    /// <summary>
+    /// Füllt das Spielmenü für den gesetzten Modus: resetMode listet die Spiele mit Pfad und
+    /// "Alle"; pathChangeMode/fullClientMode die Familien mit noch nicht eingerichteter Edition,
+    /// sonst die mit eingerichteter. Die Versionsauswahl nutzt dieselbe Regel als gateMode.
+    /// </summary>
+    private void RefreshGameMenuVisibility()
+    {
+        GameMenuItems.Children.Clear();
+        void Add(string label, Action onClick)
+        {
+            var btn = new Button { Content = label, Margin = new Thickness(0, 2, 0, 2) };
+            btn.Click += (s, e) => { GameMenuPanel.Visibility = Visibility.Collapsed; onClick(); };
+            GameMenuItems.Children.Add(btn);
+        }
+        if (resetMode)
+        {
+            foreach (var game in gamePaths.Where(kv => !string.IsNullOrEmpty(kv.Value)).Select(kv => kv.Key).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList())
+                Add(game, () => ResetGame(game));
+            if (GameMenuItems.Children.Count > 0) Add("Alle", ResetAll);
+            return;
+        }
+        bool setup = pathChangeMode || fullClientMode;
+        foreach (var family in GameCatalog.GroupBy(g => g.Game))
+        {
+            if (!family.Any(g => HasGamePath(g.EnFolder) != setup)) continue;
+            // Nummer der Spielfamilie, wie sie VersionSelectionWindow erwartet
+            int selection = family.Key switch { "World of Warcraft" => 1, "FlyFF" => 2, "Aion" => 3, "Minecraft" => 4, _ => 5 };
+            bool full = fullClientMode;
+            Add(family.Key, () =>
+            {
+                string before = currentGameName;
+                new VersionSelectionWindow(selection, this, setup ? 2 : 0) { Owner = this }.ShowDialog();
+                if (setup && currentGameName != before && !HasGamePath(currentGameName) && AskGamePath(currentGameName, full))
+                    TriggerUpdateCheck(full);
+            });
+        }
+    }
+
+    // Faktion beitreten: Anmeldeseite des Portals im Browser öffnen.
+    private void JoinFactionViaSignup()
+    {
+        try { Process.Start(new ProcessStartInfo("https://game-portal.example/signup") { UseShellExecute = true }); } catch { }
+    }
+
+    private void SetStatus(string text) => ShowHintBubble(text, blue: true);
 }

@@ -299,6 +299,56 @@ public partial class MainWindow
         }
     }
 
+    private void SliderAnimTimer_Tick(object sender, EventArgs e)
+    {
+        // Slider1 runs in NewsScrollTimer_Tick; a new text (width reset to 0) is measured here once
+        // and restarts that run fully hidden left of the clip.
+        if (slider1TextWidth > 0 || SlideText3.ActualWidth <= 0) return;
+        slider1TextWidth = SlideText3.ActualWidth;
+        slide3Pos = -slider1TextWidth - 10;
+    }
+
+    private void Slider4AnimTimer_Tick(object sender, EventArgs e)
+    {
+        if (slider4Texts == null || slider4AnimPhase == 0) return;
+        // A wider text scrolls leftward through SlideClip4 and re-enters from the right.
+        double w = SlideText1.ActualWidth;
+        if (w > SlideClip4.Width)
+        {
+            slide4Pos -= slide4Speed * AnimScale30;
+            if (slide4Pos < -w - 10) slide4Pos = SlideClip4.Width + 10;
+        }
+        else slide4Pos = 0;
+        Canvas.SetLeft(SlideText1, slide4Pos);
+        // Progress counts in seconds (one AnimScale30 step is 30 ms). Phase 1 blinks the text
+        // AtentionBlinkCount times, phase 2 holds it AtentionPauseSeconds, then the next text follows.
+        slider4AnimProgress += AnimScale30 * 0.03;
+        if (slider4AnimPhase == 1)
+        {
+            double blink = Math.Max(0.05, AtentionBlinkSpeed);
+            slider4BlinkCount = (int)(slider4AnimProgress / (2 * blink));
+            SlideText1.Opacity = (int)(slider4AnimProgress / blink) % 2 == 0 ? 1 : 0.2;
+            if (slider4BlinkCount >= AtentionBlinkCount) { slider4AnimPhase = 2; slider4AnimProgress = 0; SlideText1.Opacity = 1; }
+        }
+        else if (slider4AnimProgress >= AtentionPauseSeconds)
+        {
+            slider4TextIndex = (slider4TextIndex + 1) % slider4Texts.Length;
+            FenveraMarkup.Apply(SlideText1, slider4Texts[slider4TextIndex]);
+            slider4AnimPhase = 1;
+            slider4AnimProgress = 0;
+        }
+    }
+
+    private void ChatSlideTimer_Tick(object sender, EventArgs e)
+    {
+        // Messages taller than the chat strip scroll upward and start again from below.
+        double h = ChatMessagesPanel.ActualHeight, view = ChatBorder.ActualHeight;
+        if (h <= view) { chatSlideOffset = 0; Canvas.SetTop(ChatMessagesPanel, 0); return; }
+        chatSlideOffset += ChatScrollSpeed * AnimScale30;
+        if (chatSlideOffset > h) chatSlideOffset = -view;
+        Canvas.SetTop(ChatMessagesPanel, -chatSlideOffset);
+    }
+
     private void StartProgressAnimation()
     {
         // Records the start time that the demo oscillation in ProgressTimer_Tick measures from.

@@ -17,8 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using LandeRia.Models;
-using LandeRia.Services;
 using SharpCompress.Archives;
 using SharpCompress.Archives.Rar;
 using Point = System.Windows.Point;
@@ -313,13 +311,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// With showRetry set, the message goes to the status panel with a retry button and returns
+    /// With warning set, the message goes to the status panel with a retry button and returns
     /// before the hint bubble; without it, only the hint bubble is used.
     /// </summary>
-    public void ShowUpdateStatus(string message, bool showRetry = false)
+    public void ShowUpdateStatus(string message, bool warning = false)
         => Application.Current.Dispatcher.Invoke(() =>
         {
-            if (showRetry)
+            if (warning)
             {
                 UpdateStatusLabel.Text = message;
                 UpdateStatusLabel.Foreground = Brushes.White;

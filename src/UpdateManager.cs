@@ -77,7 +77,7 @@ namespace LandeRia
         public UpdateManager(MainWindow window)
         {
             mainWindow = window;
-            httpClient = window.CreateHttpClient(TimeSpan.FromHours(2), noCache: false);
+            httpClient = window.CreateHttpClient(TimeSpan.FromHours(2));
         }
 
         private string? currentGameName = "";
