@@ -5,7 +5,8 @@
  * copied to the clipboard by clicking its label. A left click outside an open game or options menu
  * closes it. The option buttons set pathChangeMode, fullClientMode or resetMode and then open the
  * shared game menu. ResetGame and ResetAll delete install marker files and saved paths and save
- * the settings.
+ * the settings. RefreshGameMenuVisibility fills that menu for the mode; a chosen family opens
+ * VersionSelectionWindow, whose pick reaches SetSelectedGame.
  */
 using System;
 using System.Diagnostics;

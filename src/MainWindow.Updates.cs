@@ -7,7 +7,8 @@
  * tickers instead advance in one jump after each 20 seconds of accumulated tick time.
  * ProgressTimer_Tick eases the two bars toward their targets during a real download, or in demo
  * mode swings them back and forth with simulated percent and speed text. F3 toggles that demo and
- * F1 toggles the measuring grid.
+ * F1 toggles the measuring grid. The slider and chat ticks measure slider 1's new texts, blink and
+ * cycle the attention texts and scroll the chat strip.
  */
 using System;
 using System.Linq;
