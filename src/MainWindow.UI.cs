@@ -413,9 +413,8 @@ public partial class MainWindow
             bool full = fullClientMode;
             Add(family.Key, () =>
             {
-                string before = currentGameName;
-                new VersionSelectionWindow(selection, this, setup ? 2 : 0) { Owner = this }.ShowDialog();
-                if (setup && currentGameName != before && !HasGamePath(currentGameName) && AskGamePath(currentGameName, full))
+                bool picked = new VersionSelectionWindow(selection, this, setup ? 2 : 0) { Owner = this }.ShowDialog() == true;
+                if (setup && picked && !HasGamePath(currentGameName) && AskGamePath(currentGameName, full))
                     TriggerUpdateCheck(full);
             });
         }

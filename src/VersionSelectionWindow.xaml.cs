@@ -3,8 +3,8 @@
  * owning MainWindow. SetupButtons labels the buttons, then Gate shows or hides each one based on
  * whether MainWindow knows an install path for it. A click combines the button's Tag number with
  * gameSelection to choose a name, version string and background image, passes them to
- * SetSelectedGame and closes the dialog. If no button is left visible, the dialog closes itself
- * once it has loaded.
+ * SetSelectedGame and closes the dialog with DialogResult true. If no button is left visible, the
+ * dialog closes itself once it has loaded.
  */
 using System;
 using System.Windows;
@@ -112,6 +112,7 @@ namespace LandeRia
                         case 2: mainWindow.SetSelectedGame("WoW TBC", "2.4.3", "bg_wow_tbc.jpg"); break;
                         case 3: mainWindow.SetSelectedGame("WoW Legion", "7.3.5", "bg_wow_wotlk.jpg"); break;
                         case 4: mainWindow.SetSelectedGame("WoW Cataclysm", "4.3.4", "bg_wow_cata.jpg"); break;
+                        default: Close(); return;
                     }
                     break;
                 // For single-edition games the button number is ignored and the version string is
@@ -124,12 +125,14 @@ namespace LandeRia
                     {
                         case 1: mainWindow.SetSelectedGame("GTA San Andreas", "SA", "bg_gta.jpg"); break;
                         case 2: mainWindow.SetSelectedGame("GTA IV", "IV", "bg_gta.jpg"); break;
+                        default: Close(); return;
                     }
                     break;
+                default: Close(); return;
             }
-            // Runs even when no case matched, so the dialog closes without calling
-            // SetSelectedGame.
-            this.Close();
+            // Only a matched case gets here: DialogResult tells ShowDialog that a game was picked
+            // and closes the dialog. With no case matched it closes without calling SetSelectedGame.
+            DialogResult = true;
         }
 
        
