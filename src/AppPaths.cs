@@ -135,8 +135,8 @@ internal static class AppPaths
 
     // Prozess-Tuning: Power-Throttling (Timer-Auflösung, Ausführungsgeschwindigkeit) abschalten und 1-ms-Timer anfordern.
     private const int ProcessPowerThrottling = 4;
-    private const uint PROCESS_POWER_THROTTLING_IGNORE_TIMER_RESOLUTION = 0x1;
-    private const uint PROCESS_POWER_THROTTLING_EXECUTION_SPEED = 0x2;
+    private const uint PROCESS_POWER_THROTTLING_IGNORE_TIMER_RESOLUTION = 0x4;
+    private const uint PROCESS_POWER_THROTTLING_EXECUTION_SPEED = 0x1;
     /// <summary>
     /// Field order must match the Win32 structure, three 32-bit values for a size of 12 bytes,
     /// which is the size passed to SetProcessInformation.

@@ -318,7 +318,7 @@ namespace LandeRia
         private int ChatRefreshSeconds = 5;
         private int ChatMessageLimit = 20;
         private int SliderRefreshSeconds = 30;
-        private string ChatWindowUrl = "http://chat.launcher.example/chat_login?room_id=1";
+        private string ChatWindowUrl = "https://chat.launcher.example/chat_login?room_id=1";
         private double ChatScrollSpeed = 0.5;
         private int News1FontSize = 16;
         private string News1TextColor = "White";

@@ -201,18 +201,18 @@ namespace LandeRia
             }
 
             // The linked source is canceled either by the caller or by the first successful
-            // connection, which stops the remaining attempts.
-            var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // connection, which stops the remaining attempts, and is disposed when the method ends.
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // Asynchronous continuations keep the awaiting request code from running inline inside
             // a socket continuation.
             var tcs = new TaskCompletionSource<Socket>(TaskCreationOptions.RunContinuationsAsynchronously);
-            // pending counts started attempts, and done counts attempts that ended without
-            // winning.
-            int pending = 0;
+            // pending counts all attempts before the first one starts, and done counts attempts
+            // that ended without winning.
+            var candidates = ipv4.Concat(ipv6).ToList();
+            int pending = candidates.Count;
             int done = 0;
-            foreach (var address in ipv4.Concat(ipv6))
+            foreach (var address in candidates)
             {
-                Interlocked.Increment(ref pending);
                 var socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 socket.ConnectAsync(new IPEndPoint(address, port), cts.Token).AsTask().ContinueWith(t =>
                 {
@@ -238,8 +238,10 @@ namespace LandeRia
             if (pending == 0)
                 throw new InvalidOperationException("Keine Adresse fuer " + host);
 
-            // ownsSocket is true, so disposing the stream closes the winning socket.
-            return new NetworkStream(await tcs.Task.ConfigureAwait(false), true);
+            // ownsSocket is true, so disposing the stream closes the winning socket. The attempts
+            // are canceled before cts is disposed, whichever continuation runs first.
+            try { return new NetworkStream(await tcs.Task.ConfigureAwait(false), true); }
+            finally { try { cts.Cancel(); } catch { } }
         }
 
         public HttpClient CreateHttpClient(TimeSpan timeout, bool useCookies = false)

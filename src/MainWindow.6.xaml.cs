@@ -128,9 +128,10 @@ namespace LandeRia
                     {
                         target.Text = "";
                         // Hidden, unlike Collapsed, keeps the banner's layout space while nothing
-                        // is shown.
+                        // is shown. Banner 1's switch timer stops with its texts; a later load
+                        // with texts starts a new one.
                         if (sliderId == "4") { slider4Texts = null; SlideBorder4.Visibility = System.Windows.Visibility.Hidden; }
-                        else if (sliderId == "1") { slider1Texts = null; SlideBorder3.Visibility = System.Windows.Visibility.Hidden; }
+                        else if (sliderId == "1") { slider1Texts = null; slider1SwitchTimer?.Stop(); SlideBorder3.Visibility = System.Windows.Visibility.Hidden; }
                         else if (sliderId == "3") Slider3Border.Visibility = System.Windows.Visibility.Hidden;
                     }
                 }

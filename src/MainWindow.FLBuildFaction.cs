@@ -459,8 +459,8 @@ namespace LandeRia
                 if (FeaturesLayoutRandom)
                 {
                     // Always writes to the data-directory path, even when the value was read from
-                    // the fallback. Variant 0 writes 1, and variants 1 and 2 write 0 and 1.
-                    try { File.WriteAllText(dataPath, ( ( FeaturesVariant + 1 ) % 2 ).ToString()); } catch { }
+                    // the fallback. Variant 0 writes 1, 1 writes 2, and 2 writes 0.
+                    try { File.WriteAllText(dataPath, ( ( FeaturesVariant + 1 ) % 3 ).ToString()); } catch { }
                 }
             }
             catch { }

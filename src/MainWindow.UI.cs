@@ -177,10 +177,11 @@ public partial class MainWindow
         // Without an update manager the menus are closed but nothing is started.
         if (updateManager == null) return;
         ShowUpdateStatus("Launcher-Neuinstallation wird vorbereitet…");
-        // Errors from the self-update check are swallowed, so a failure only leaves the status
-        // text shown.
-        try { await updateManager.CheckLauncherSelfUpdateAsync(true); }
+        // A check that fails, or finds no launcher file to install, is reported in the bubble.
+        bool started = false;
+        try { started = await updateManager.CheckLauncherSelfUpdateAsync(true); }
         catch { }
+        if (!started) ShowHintBubble("Launcher-Neuinstallation fehlgeschlagen.", error: true);
     }
 
     private void BtnOptions_Click(object sender, RoutedEventArgs e)

@@ -43,10 +43,11 @@ public partial class MainWindow
             int blockCount = Math.Min(4, news1IdTexts.Length);
             if (!animationsEnabled)
             {
-                // Blocks are rebuilt when a step is due, or when none exist or their count no
-                // longer fits, for example right after animations were switched off in the middle
-                // of a cycle.
-                if (staticStep || newsCinemaBlocks == null || newsCinemaBlocks.Length != blockCount)
+                // Blocks are rebuilt when a step is due, or when none exist, their count no longer
+                // fits or one is still faded, shrunken or pulsing, for example right after
+                // animations were switched off in the middle of a cycle.
+                if (staticStep || newsCinemaBlocks == null || newsCinemaBlocks.Length != blockCount
+                    || newsCinemaBlocks.Any(b => b.Opacity != 1 || b.FontSize != News1FontSize))
                 {
                     // The chunk only moves on when the current blocks already match, so the first
                     // build after switching modes shows the current chunk. With 10 entries, start
@@ -122,9 +123,12 @@ public partial class MainWindow
                     if (newsCinemaProgress >= CinemaFadeSteps)
                     {
                         // The last step can push t past 1, where the formula no longer gives
-                        // exactly 1, so the size is set to its final value explicitly.
+                        // exactly 1, so size and opacity are set to their final values explicitly.
                         if (current != null)
+                        {
                             current.FontSize = News1FontSize;
+                            current.Opacity = 1;
+                        }
                         newsCinemaCurrentId++;
                         newsCinemaProgress = 0;
                     }

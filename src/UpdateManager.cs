@@ -234,6 +234,7 @@ namespace LandeRia
             Phase("download");
             if (dlCts == null) dlCts = new CancellationTokenSource();
             bool cancelled = false;
+            bool failed = false;
             foreach (var file in files)
             {
                 if (dlStopRequested) { cancelled = true; break; }
@@ -245,8 +246,9 @@ namespace LandeRia
                     await DownloadFileAsync(file);
                 }
                 catch (OperationCanceledException) { cancelled = true; break; }
-                catch { /* Datei überspringen, falls Download fehlschlägt */ }
-                downloadedBytes += file.Size;
+                catch { failed = true; /* Datei überspringen, falls Download fehlschlägt */ }
+                // Nur den noch nicht gezählten Rest der Datei dazurechnen
+                downloadedBytes += file.Size - patchDownloadedBytes;
             }
             dlCts?.Dispose();
             dlCts = null;
@@ -266,6 +268,11 @@ namespace LandeRia
             {
                 SaveDlState(false);
                 mainWindow.ShowUpdateStatus($"{currentGameName}-Update: pausiert - ↻ setzt fort.", warning: true);
+            }
+            else if (failed)
+            {
+                SaveDlState(false);
+                mainWindow.ShowUpdateStatus($"{currentGameName}-Update: unvollständig - ↻ setzt fort.", warning: true);
             }
             else
             {
@@ -302,7 +309,10 @@ namespace LandeRia
                 return;
             }
 
-            await DownloadUrlToFileAsync(file.Url, destPath, true, file.Size, dlCts?.Token ?? CancellationToken.None);
+            // Ein Teilstand liegt in der .part-Datei, nie in der installierten Datei.
+            string tmpPath = destPath + ".part";
+            await DownloadUrlToFileAsync(file.Url, tmpPath, true, file.Size, dlCts?.Token ?? CancellationToken.None);
+            File.Move(tmpPath, destPath, true);
         }
         private async Task CopyStreamWithProgressAsync(Stream contentStream, string localPath)
         {
@@ -378,6 +388,8 @@ namespace LandeRia
                 mainWindow.ShowUpdateStatus(force ? "Launcher-Neuinstallation wird heruntergeladen…" : "Launcher-Update wird heruntergeladen...", false);
                 string url = ServerFolderUrl(LauncherFolderName) + Uri.EscapeDataString(remoteExe.RelPath);
                 string newPath = exePath + ".new";
+                // Ein Rest eines früheren Laufs kann von einer anderen Version stammen: neu laden.
+                try { File.Delete(newPath); } catch { }
                 await DownloadUrlToFileAsync(url, newPath);
 
                 // Version erst schreiben, wenn der Austausch gelingt
@@ -593,6 +605,7 @@ namespace LandeRia
             int fileIndex = 0;
             if (dlCts == null) dlCts = new CancellationTokenSource();
             bool cancelled = false;
+            bool failed = false;
             foreach (var f in files)
             {
                 if (dlStopRequested) { cancelled = true; break; }
@@ -631,7 +644,7 @@ namespace LandeRia
                     SaveInstalledState(targetDir, state);
                 }
                 catch (OperationCanceledException) { cancelled = true; break; }
-                catch { /* Datei überspringen, nächster Aufruf setzt fort */ }
+                catch { failed = true; /* Datei überspringen, nächster Aufruf setzt fort */ }
             }
 
             dlCts?.Dispose();
@@ -648,6 +661,11 @@ namespace LandeRia
             {
                 SaveDlState(false);
                 mainWindow.ShowUpdateStatus("Extras-Download pausiert - ↻ setzt fort.", warning: true);
+            }
+            else if (failed)
+            {
+                SaveDlState(false);
+                mainWindow.ShowUpdateStatus("Extras-Download unvollständig - ↻ setzt fort.", warning: true);
             }
             else
             {
@@ -694,11 +712,12 @@ namespace LandeRia
 
                     bool resume = existing > 0 && response.StatusCode == System.Net.HttpStatusCode.PartialContent;
                     var mode = resume ? FileMode.Append : FileMode.Create;
-                    // Beim Neustart (kein 206) den bereits gezählten Teilstand wieder abziehen
+                    // Beim Neustart (kein 206) den bereits gezählten Teilstand wieder abziehen;
+                    // ein Rest aus einem früheren Lauf ist noch nicht gezählt.
                     if (!resume && existing > 0)
                     {
-                        downloadedBytes -= existing;
-                        patchDownloadedBytes -= existing;
+                        downloadedBytes -= patchDownloadedBytes;
+                        patchDownloadedBytes = 0;
                     }
                     else if (resume && patchDownloadedBytes == 0)
                     {
@@ -897,7 +916,8 @@ namespace LandeRia
                     string line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
                     int i = line.IndexOf('|');
-                    if (i > 0) dict[line.Substring(0, i)] = line;
+                    // Schlüssel wie RelPath in FetchFolderFileListAsync: getrimmt, mit '/'
+                    if (i > 0) dict[line.Substring(0, i).Trim().Replace('\\', '/')] = line;
                 }
             }
             catch { }
@@ -1065,7 +1085,7 @@ namespace LandeRia
                 LastInstalledStarter = null;
 
                 // === Update-Manifest vom Update-Ordner ===
-                string baseDl = UpdaterBaseUrl.TrimEnd('/') + "/" + Uri.EscapeDataString(ServerGameFolder) + "/";
+                string baseDl = ServerFolderUrl(ServerGameFolder);
                 string? manifestTxt = await TryGetStringAsync(CacheBust(baseDl + "downloadlist.txt"));
                 List<(string Path, string File)>? manifestFolders = null;
 
@@ -1259,21 +1279,27 @@ namespace LandeRia
                     string url = ServerFolderUrl(usedRel, dlBase) + string.Join("/", f.RelPath.Split('/').Select(Uri.EscapeDataString));
                     string destPath = CombineUnder(gameRoot, f.RelPath)
                         ?? throw new IOException("Pfad außerhalb des Zielordners: " + f.RelPath);
+                    // Geladen wird in die .part-Datei, eine vorhandene alte Datei ist kein Teilstand.
+                    string partPath = destPath + ".part";
                     mainWindow.Log($"FullClient DL start: {f.RelPath} -> {destPath} ({f.Size} B)");
-                    await DownloadUrlToFileAsync(url, destPath, withProgress: true, expectedSize: f.Size, ct: dlCts.Token);
+                    await DownloadUrlToFileAsync(url, partPath, withProgress: true, expectedSize: f.Size, ct: dlCts.Token);
                     mainWindow.Log($"FullClient DL fertig: {f.RelPath}");
                     if (IsArchiveName(f.RelPath) && !KeepPacked(f.RelPath))
                     {
                         Phase("extract");
                         mainWindow.ShowUpdateStatus($"Entpacke {f.RelPath}...");
-                        await ExtractArchiveAsync(destPath, gameRoot);
+                        await ExtractArchiveAsync(partPath, gameRoot);
                         Phase("download");
                         mainWindow.Log($"FullClient entpackt: {f.RelPath}");
                         // Gepackte Datei nach dem Entpacken entfernen.
-                        try { File.Delete(destPath); } catch { }
+                        try { File.Delete(partPath); } catch { }
                     }
-                    else if (IsArchiveName(f.RelPath))
-                        mainWindow.Log($"FullClient: {f.RelPath} bleibt gepackt (KeepPacked)");
+                    else
+                    {
+                        File.Move(partPath, destPath, true);
+                        if (IsArchiveName(f.RelPath))
+                            mainWindow.Log($"FullClient: {f.RelPath} bleibt gepackt (KeepPacked)");
+                    }
                     // Fortschritt persistieren (Neustart sicher, ohne Doppeltdownload)
                     doneState[f.RelPath] = f.StateLine;
                     SaveInstalledState(gameRoot, doneState);
