@@ -4,8 +4,8 @@
  * check version and background file. A second table maps those folder names to news folder names.
  * LoadNewsFromRemote fetches JSON for a category and picks the news ID texts from one of three
  * sources. It then resets the news animation fields, clears the panel, and fills the second news
- * lines and the markup labels. The helper dr reads optional string properties, so missing keys
- * become empty text.
+ * lines and the markup labels. The helper StringOrEmpty reads optional string properties, so
+ * missing keys become empty text.
  */
 using Microsoft.Web.WebView2.Core;
 using System;
@@ -68,7 +68,7 @@ namespace LandeRia
         };
 
         /// <summary>Liest optional String-Property aus JsonElement (sonst leer).</summary>
-        internal static string dr(JsonElement el, string name)
+        internal static string StringOrEmpty(JsonElement el, string name)
         {
             // Returns "" when the property is missing, holds a non-string value such as a number
             // or null, or yields null; for example, {"1": 5} gives "" for name "1".
@@ -122,7 +122,7 @@ namespace LandeRia
                         }
                         else
                         {
-                            string single = dr(root, "1");
+                            string single = StringOrEmpty(root, "1");
                             if (!string.IsNullOrWhiteSpace(single))
                             {
                                 // Second source: key "1" split on any line-ending style with empty
@@ -153,7 +153,7 @@ namespace LandeRia
                         NewsPanel1.Children.Clear();
                         Log($"News UI: {news1IdTexts?.Length ?? 0} IDs geladen, Kino-Animation startet");
 
-                        string text2 = dr(root, "2");
+                        string text2 = StringOrEmpty(root, "2");
                         if (!string.IsNullOrWhiteSpace(text2))
                         {
                             // Uses the same line split as key "1". The label is emptied and the
@@ -173,8 +173,8 @@ namespace LandeRia
                             NewsClip2.Visibility = Visibility.Collapsed;
                         }
 
-                        FenveraMarkup.Apply(SlideText3, dr(root, "3"));
-                        FenveraMarkup.Apply(RedScrollLabel, dr(root, "5"));
+                        FenveraMarkup.Apply(SlideText3, StringOrEmpty(root, "3"));
+                        FenveraMarkup.Apply(RedScrollLabel, StringOrEmpty(root, "5"));
                         // Opacity is forced back to 1 on each load.
                         RedScrollLabel.Opacity = 1;
                         // Checked after Apply, so the border's visibility follows the label's
@@ -187,7 +187,7 @@ namespace LandeRia
 
                         // Key "6" fills the ad label, in the same way keys "3" and "5" fill the
                         // slide and scroll labels above.
-                        FenveraMarkup.Apply(AdLabel, dr(root, "6"));
+                        FenveraMarkup.Apply(AdLabel, StringOrEmpty(root, "6"));
                     }
                 }
             }

@@ -133,8 +133,8 @@ public partial class MainWindow
             foreach (var m in doc.RootElement.EnumerateArray().TakeLast(ChatMessageLimit))
             {
                 var tb = new TextBlock { FontSize = ChatFontSize, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)converter.ConvertFromString(ChatTextColor) };
-                tb.Inlines.Add(new Run(dr(m, "user") + ": ") { Foreground = (Brush)converter.ConvertFromString(ChatUserColor), FontWeight = FontWeights.Bold });
-                tb.Inlines.Add(new Run(dr(m, "text")));
+                tb.Inlines.Add(new Run(StringOrEmpty(m, "user") + ": ") { Foreground = (Brush)converter.ConvertFromString(ChatUserColor), FontWeight = FontWeights.Bold });
+                tb.Inlines.Add(new Run(StringOrEmpty(m, "text")));
                 ChatMessagesPanel.Children.Add(tb);
             }
         }
@@ -150,7 +150,7 @@ public partial class MainWindow
             using var doc = JsonDocument.Parse(await http.GetStringAsync(FeaturesUrl));
             FeaturesPanel.Children.Clear();
             foreach (var f in doc.RootElement.EnumerateArray())
-                FeaturesPanel.Children.Add(BuildFeatureRowNc(dr(f, "icon"), dr(f, "title"), dr(f, "img"), dr(f, "content"), dr(f, "date"), dr(f, "link"), dr(f, "detail")));
+                FeaturesPanel.Children.Add(BuildFeatureRow(StringOrEmpty(f, "icon"), StringOrEmpty(f, "title"), StringOrEmpty(f, "img"), StringOrEmpty(f, "content"), StringOrEmpty(f, "date"), StringOrEmpty(f, "link"), StringOrEmpty(f, "detail")));
         }
         catch (Exception ex) { Log("Features load error: " + ex.Message); }
     }
@@ -174,7 +174,7 @@ public partial class MainWindow
                 img.MouseEnter += (s, e) => ImageBoxHoverZoom(img, 1.15);
                 img.MouseLeave += (s, e) => ImageBoxHoverZoom(img, 1);
                 ImageBoxPanel.Children.Add(img);
-                _ = SetImageFromUrlAsync(img, el.ValueKind == JsonValueKind.String ? el.GetString() : dr(el, "img"), (int)(ImageBoxItemH * 2));
+                _ = SetImageFromUrlAsync(img, el.ValueKind == JsonValueKind.String ? el.GetString() : StringOrEmpty(el, "img"), (int)(ImageBoxItemH * 2));
             }
         }
         catch (Exception ex) { Log("ImageBox load error: " + ex.Message); }

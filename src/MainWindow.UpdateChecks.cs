@@ -183,7 +183,7 @@ namespace LandeRia
         /// Verbindungsaufbau fuer den HttpClient: alle aufgeloesten Adressen (IPv4 zuerst,
         /// dann IPv6) werden parallel angewaehlt, die erste erfolgreiche Verbindung gewinnt.
         /// </summary>
-        private static async ValueTask<Stream> ConnectIPv4Async(SocketsHttpConnectionContext context, CancellationToken ct)
+        private static async ValueTask<Stream> ConnectFastestAddressAsync(SocketsHttpConnectionContext context, CancellationToken ct)
         {
             // Used as the handler's ConnectCallback; host and port come from the request's
             // endpoint.
@@ -250,7 +250,7 @@ namespace LandeRia
             var handler = new SocketsHttpHandler
             {
                 UseProxy = false,
-                ConnectCallback = ConnectIPv4Async
+                ConnectCallback = ConnectFastestAddressAsync
             };
             if (useCookies)
             {
@@ -335,21 +335,21 @@ namespace LandeRia
 
             // Nach dem Abgleich den Starter übernehmen, wenn der gespeicherte Pfad fehlt
             // oder vom gefundenen .bat-Starter abweicht.
-            string bName = "";
+            string savedPath = "";
             // The path is read again after the check; if the entry is missing, TryGetValue yields
             // null, which the checks below treat as empty.
-            gamePaths.TryGetValue(currentGameName, out bName);
-            string? bDir = !string.IsNullOrEmpty(bName) ? Path.GetDirectoryName(bName) : null;
-            if (!string.IsNullOrEmpty(bDir))
+            gamePaths.TryGetValue(currentGameName, out savedPath);
+            string? savedDir = !string.IsNullOrEmpty(savedPath) ? Path.GetDirectoryName(savedPath) : null;
+            if (!string.IsNullOrEmpty(savedDir))
             {
                 bool isWow = currentGameName.StartsWith("WoW", StringComparison.OrdinalIgnoreCase);
                 // The starter recorded by the last install is preferred; otherwise FindStarter
                 // searches the game directory, with the WoW prefix passed as a flag.
                 string? canon = updateManager.LastInstalledStarter
-                    ?? UpdateManager.FindStarter(bDir, isWow);
-                bool missing = string.IsNullOrEmpty(bName) || !File.Exists(bName);
+                    ?? UpdateManager.FindStarter(savedDir, isWow);
+                bool missing = string.IsNullOrEmpty(savedPath) || !File.Exists(savedPath);
                 bool nonCanon = canon != null && canon.EndsWith(".bat", StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(canon, bName, StringComparison.OrdinalIgnoreCase);
+                    && !string.Equals(canon, savedPath, StringComparison.OrdinalIgnoreCase);
                 // With a saved D:\Game\run.exe that exists and a found D:\Game\start.bat, nonCanon
                 // is true, so the .bat replaces the saved path and settings are saved. A found
                 // .exe replaces the path only when the saved file is missing.
@@ -376,7 +376,7 @@ namespace LandeRia
             ProgressCanvas2.Visibility  = Visibility.Visible;
             SysInfoCanvas.Visibility    = Visibility.Collapsed;
             // Container der Download-Geschwindigkeit ausblenden
-            if (DownloadSpeedLabel.Parent is FrameworkElement decker) decker.Visibility = Visibility.Collapsed;
+            if (DownloadSpeedLabel.Parent is FrameworkElement speedBox) speedBox.Visibility = Visibility.Collapsed;
             SetRopeMode(true);
         }
 

@@ -228,7 +228,7 @@ namespace LandeRia
         /// Each call builds an independent row. The expanded flag and brushes are captured by that
         /// row's handlers, so rows never share state.
         /// </summary>
-        private Border BuildFeatureRowNc(string icon, string title, string imgUrl, string content, string date, string link, string detail = "")
+        private Border BuildFeatureRow(string icon, string title, string imgUrl, string content, string date, string link, string detail = "")
         {
             // Captured separately for the plus-sign handler that opens the popup with this row's
             // link.

@@ -1114,7 +1114,7 @@ namespace LandeRia
                         string? targetDir = CombineUnder(gameRoot, subFolderName);
                         if (targetDir == null) continue;
                         await SyncFolderAsync(serverRel, targetDir,
-                            files.Where(f => !IsFullPath(f.RelPath)).ToList());
+                            files.Where(f => !IsFullClientPath(f.RelPath)).ToList());
                     }
                 }
                 else if (!dlStopRequested)
@@ -1123,7 +1123,7 @@ namespace LandeRia
                     var files = await FetchFolderFileListAsync(ServerGameFolder);
                     if (files != null && files.Count > 0)
                     {
-                        var filtered = files.Where(f => !IsFullPath(f.RelPath)).ToList();
+                        var filtered = files.Where(f => !IsFullClientPath(f.RelPath)).ToList();
                         if (filtered.Count > 0)
                             await SyncFolderAsync(ServerGameFolder, gameRoot, filtered);
                     }
@@ -1145,7 +1145,7 @@ namespace LandeRia
             catch { /* Konfiguration fehlt - überspringen */ }
         }
 
-        private static bool IsFullPath(string relPath) =>
+        private static bool IsFullClientPath(string relPath) =>
             relPath.StartsWith("Update/", System.StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Vollständiger Pfad von relPath unter baseDir, oder null, wenn er außerhalb liegt.</summary>
