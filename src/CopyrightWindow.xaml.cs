@@ -17,7 +17,7 @@ public partial class CopyrightWindow : Window
         InitializeComponent();
         try
         {
-            Icon = (BitmapImage)new BitmapImage(new Uri("pack://application:,,,/app.ico"));
+            Icon = new BitmapImage(new Uri("pack://application:,,,/app.ico"));
         }
         catch { }
         try { var v = Assembly.GetExecutingAssembly().GetName().Version; VersionLabel.Text = "v" + (v?.ToString() ?? "?"); } catch { }

@@ -40,7 +40,7 @@ public partial class MainWindow
         if (news1IdTexts != null && news1IdTexts.Length != 0)
         {
             // A chunk holds at most four entries: 10 entries give 4 blocks, 2 entries give 2.
-            int blockCount = Math.Min(4, news1IdTexts.Length);
+            int blockCount = Math.Min(NewsMaxIdsPerPage, news1IdTexts.Length);
             if (!animationsEnabled)
             {
                 // Blocks are rebuilt when a step is due, or when none exist, their count no longer

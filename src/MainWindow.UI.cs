@@ -212,7 +212,7 @@ public partial class MainWindow
         GameMenuPanel.Visibility = Visibility.Collapsed;
         // Only when every catalog game already has a path and no custom games exist is there
         // nothing to set up.
-        if (GameCatalog.All(g => HasGamePath(g.Item2)) && customGameNames.Count == 0)
+        if (GameCatalog.All(g => HasGamePath(g.EnFolder)) && customGameNames.Count == 0)
         {
             ShowHintBubble("Alle Spiele bereits eingerichtet", centerBox: true, boxWidth: 262, boxHeight: 210);
             return;

@@ -1325,7 +1325,7 @@ namespace LandeRia
                 ClearDlState();
                 // Erst jetzt als komplett installiert markieren, wenn alle Archive entpackt wurden
                 try { await File.WriteAllTextAsync(markerFile, remoteSig); } catch { }
-                LastInstalledStarter = LandeRia.UpdateManager.FindStarter(
+                LastInstalledStarter = FindStarter(
                     gameRoot, currentGameName!.StartsWith("WoW", StringComparison.OrdinalIgnoreCase));
                 mainWindow.ShowUpdateStatus($"{currentGameName}-Client installiert - jetzt SPIEL STARTEN klicken.");
             }
